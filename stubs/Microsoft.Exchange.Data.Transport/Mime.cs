@@ -19,12 +19,14 @@ namespace Microsoft.Exchange.Data.Mime
 
         public MimePart RootPart { get { return new MimePart(Message.Headers); } }
 
-        /// <summary>Writes the whole message and returns the number of bytes written.</summary>
+        /// <summary>Writes the whole message with CRLF line ends and returns the number of bytes written.</summary>
         public long WriteTo(Stream stream)
         {
+            MimeKit.FormatOptions options = MimeKit.FormatOptions.Default.Clone();
+            options.NewLineFormat = MimeKit.NewLineFormat.Dos;
             using (MemoryStream buffer = new MemoryStream())
             {
-                Message.WriteTo(buffer);
+                Message.WriteTo(options, buffer);
                 buffer.WriteTo(stream);
                 return buffer.Length;
             }
