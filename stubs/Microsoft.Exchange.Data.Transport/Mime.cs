@@ -33,7 +33,7 @@ namespace Microsoft.Exchange.Data.Mime
         }
     }
 
-    public class MimePart : MimeNode
+    public class MimePart
     {
         internal MimePart(MimeKit.HeaderList headers)
         {
@@ -43,7 +43,7 @@ namespace Microsoft.Exchange.Data.Mime
         public HeaderList Headers { get; }
     }
 
-    public class HeaderList : MimeNode
+    public class HeaderList
     {
         private readonly MimeKit.HeaderList _headers;
 
