@@ -5,8 +5,10 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using LORLARIA.PiNuxeoAgent;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Routing;
+using Microsoft.Extensions.Hosting;
 using MimeKit;
 using SaveEmailService;
 using Xunit;
@@ -43,10 +45,12 @@ namespace LORLARIA.PiNuxeoAgent.Tests
         }
 
         /// <summary>Runs the archive stand-in at the shipped ServiceAddress, filing into a new folder.</summary>
-        private static ArchiveService StartArchive(out string store)
+        private static WebApplication StartArchive(out string store)
         {
             store = Directory.CreateTempSubdirectory().FullName;
-            return new ArchiveService(new Uri(ConfigurationManager.ServiceAddress).GetLeftPart(UriPartial.Authority) + "/", store);
+            WebApplication archive = new ArchiveService(store).Build(new Uri(ConfigurationManager.ServiceAddress).GetLeftPart(UriPartial.Authority) + "/");
+            archive.Start();
+            return archive;
         }
 
         [Fact]

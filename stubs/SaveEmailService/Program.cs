@@ -1,88 +1,67 @@
 // Stand-in for the archive service's SaveEmail operation: takes the agent's POST, files the message
 // once for each To and Cc recipient under the store folder and answers as an automation operation
 // that returns a string holding the result JSON.
-using System.Net;
 using System.Text.Json.Nodes;
 using MimeKit;
 
 if (args.Length != 2)
 {
-    Console.Error.WriteLine("usage: SaveEmailService <listen prefix, e.g. http://127.0.0.1:18765/> <store folder>");
+    Console.Error.WriteLine("usage: SaveEmailService <listen address, e.g. http://127.0.0.1:18765/> <store folder>");
     return 2;
 }
-using (new SaveEmailService.ArchiveService(args[0], args[1]))
-{
-    Console.WriteLine($"Listening at {args[0]}, filing under {Path.GetFullPath(args[1])}");
-    Thread.Sleep(Timeout.Infinite);
-}
+Console.WriteLine($"Listening at {args[0]}, filing under {Path.GetFullPath(args[1])}");
+new SaveEmailService.ArchiveService(args[1]).Build(args[0]).Run();
 return 0;
 
 namespace SaveEmailService
 {
-    public sealed class ArchiveService : IDisposable
+    public sealed class ArchiveService
     {
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _store;
 
-        public ArchiveService(string prefix, string store)
+        public ArchiveService(string store)
         {
             _store = store;
-            _listener.Prefixes.Add(prefix);
-            _listener.Start();
-            Task.Run(Serve);
         }
 
-        public void Dispose()
+        /// <summary>The web application that answers POSTs to any operation path at the address.</summary>
+        public WebApplication Build(string address)
         {
-            _listener.Close();
+            WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
+            builder.Logging.ClearProviders();
+            WebApplication app = builder.Build();
+            app.Urls.Add(address);
+            app.MapPost("/{**operation}", Answer);
+            return app;
         }
 
-        private async Task Serve()
+        private async Task<IResult> Answer(HttpRequest request)
         {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception) when (!_listener.IsListening)
-                {
-                    return;
-                }
-                using (HttpListenerResponse response = context.Response)
-                    Answer(context.Request, response);
-            }
-        }
-
-        private void Answer(HttpListenerRequest request, HttpListenerResponse response)
-        {
-            if (request.HttpMethod != "POST" || request.ContentType != "application/json+nxrequest")
-                response.StatusCode = (int)HttpStatusCode.BadRequest;
-            else if (!(request.Headers["Authorization"] ?? "").StartsWith("Basic "))
-                response.StatusCode = (int)HttpStatusCode.Unauthorized;
-            if (response.StatusCode != (int)HttpStatusCode.OK)
-            {
-                Console.WriteLine($"{request.HttpMethod} {request.Url}: {response.StatusCode}");
-                return;
-            }
+            if (!request.Headers.Authorization.ToString().StartsWith("Basic "))
+                return Rejected(request, StatusCodes.Status401Unauthorized);
+            if (request.ContentType != "application/json+nxrequest")
+                return Rejected(request, StatusCodes.Status400BadRequest);
 
             JsonNode parameters;
             try
             {
-                parameters = JsonNode.Parse(request.InputStream)?["params"];
+                parameters = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())?["params"];
             }
             catch (System.Text.Json.JsonException)
             {
                 parameters = null;
             }
             JsonObject result = Save((string)parameters?["textFormat"], (string)parameters?["emailMessage"]);
-            Console.WriteLine($"{request.HttpMethod} {request.Url}: saved {result["saved"]}, {result["result"]}");
+            Console.WriteLine($"POST {request.Path}: saved {result["saved"]}, {result["result"]}");
 
             JsonObject answer = new JsonObject { ["entity-type"] = "string", ["value"] = result.ToJsonString() };
-            byte[] body = System.Text.Encoding.UTF8.GetBytes(answer.ToJsonString());
-            response.ContentType = "application/json";
-            response.OutputStream.Write(body);
+            return Results.Text(answer.ToJsonString(), "application/json");
+        }
+
+        private static IResult Rejected(HttpRequest request, int status)
+        {
+            Console.WriteLine($"POST {request.Path}: rejected with {status}");
+            return Results.StatusCode(status);
         }
 
         private JsonObject Save(string textFormat, string emailMessage)
