@@ -67,8 +67,7 @@ namespace LORLARIA.PiNuxeoAgent
             // Dereferences the mail before the null check below, so a null mail throws here first.
             _Log.DebugFormat("GetMimeContent() - Getting mime for mail {0}", this._mail.Message.Subject);
 
-            // On failure an empty stream is still returned, and the service then receives an empty
-            // message.
+            // On failure the error is logged and passed on, so no empty or partial message is sent.
             Stream stream = new MemoryStream();
 
             try
@@ -89,6 +88,7 @@ namespace LORLARIA.PiNuxeoAgent
             catch (Exception ex)
             {
                 _Log.ErrorFormat("GetMimeContent() - Error - {0}", ex.ToString());
+                throw;
             }
             finally
             {
