@@ -47,13 +47,12 @@ namespace LORLARIA.PiNuxeoAgent
                 {
                     System.Runtime.Serialization.DataContractSerializer serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(ConfigurationSettings));
 
-                    // The stream and reader are not disposed here, so the file handle stays open
-                    // after reading.
-                    System.IO.FileStream fileStream = new FileStream(Helper.GetConfigFile(), FileMode.Open);
-                    System.Xml.XmlDictionaryReader reader = System.Xml.XmlDictionaryReader.CreateTextReader(fileStream, new System.Xml.XmlDictionaryReaderQuotas());
-                    // The XML root must match the contract name "Configuration" in namespace
-                    // "PiNuxeoAgent", or ReadObject throws.
-                    _config = (ConfigurationSettings)serializer.ReadObject(reader);
+                    // The stream and reader are disposed once read, so the file is not held open.
+                    using (System.IO.FileStream fileStream = new FileStream(Helper.GetConfigFile(), FileMode.Open))
+                    using (System.Xml.XmlDictionaryReader reader = System.Xml.XmlDictionaryReader.CreateTextReader(fileStream, new System.Xml.XmlDictionaryReaderQuotas()))
+                        // The XML root must match the contract name "Configuration" in namespace
+                        // "PiNuxeoAgent", or ReadObject throws.
+                        _config = (ConfigurationSettings)serializer.ReadObject(reader);
 
                     _Log.DebugFormat(@"Settings: Service Address {0}, Subject Prefix: {1}, Writing to file {2}, Web proxy address {3}, SavedDateHeader: {4}, SavedDateHeader: {5}, Category value: {6}", _config.ServiceAddress,
                         _config.SubjectPrefix, _config.CreateEML, _config.WebProxyAddress, _config.SavedDateHeaderValue, _config.SavedListHeaderValue, _config.CategoryValue);
