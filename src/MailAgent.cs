@@ -102,7 +102,8 @@ namespace LORLARIA.PiNuxeoAgent
                 var promptResponseJson = result.ToJSON();
                 _Log.DebugFormat("Response JSON: {0}", promptResponseJson);
 
-                if (result.Saved)
+                // PostData returns null after a failure it has logged; that counts as not saved.
+                if (result != null && result.Saved)
                 {
                     DateTime time = DateTime.Now;
                     mHandler.SetProperty("Keywords", PiNuxeoAgent.ConfigurationManager.CategoryValue, MailHandler.EPropertyType.XHdrProp);
