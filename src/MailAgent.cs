@@ -99,8 +99,8 @@ namespace LORLARIA.PiNuxeoAgent
                 // Get Mime of the item and POST to the Restful service
                 SaveEmailResult result = PostData(mimeContent);
 
-                var promptResponseJson = result.ToJSON();
-                _Log.DebugFormat("Response JSON: {0}", promptResponseJson);
+                var resultJson = result.ToJSON();
+                _Log.DebugFormat("Response JSON: {0}", resultJson);
 
                 // PostData returns null after a failure it has logged; that counts as not saved.
                 if (result != null && result.Saved)

@@ -128,9 +128,9 @@ namespace LORLARIA.PiNuxeoAgent
 
                     // New headers go before the current last header, not at the very end.
                     MimeNode refHeader = headers.LastChild;
-                    var x = headers.InsertBefore(newHeader, refHeader);
+                    var insertedHeader = headers.InsertBefore(newHeader, refHeader);
 
-                    _Log.DebugFormat("SetProperty(): Header inserted: {0}", x == null);
+                    _Log.DebugFormat("SetProperty(): Header inserted: {0}", insertedHeader == null);
                 }
                 else
                 {
