@@ -31,16 +31,12 @@ namespace LORLARIA.PiNuxeoAgent
         /// </summary>
         public static string GetConfigFile()
         {
-            string folder = GetLibraryFolder();
-            string filePath = Path.Combine(folder, "PiNuxeoAgentConfig.xml");
-            return filePath;
+            return Path.Combine(GetLibraryFolder(), "PiNuxeoAgentConfig.xml");
         }
 
         public static string GetLibraryFolder()
         {
-            string location = Assembly.GetExecutingAssembly().Location;
-            string folder = Path.GetDirectoryName(location);
-            return folder;
+            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         }
 
         /// <summary>

@@ -200,7 +200,7 @@ namespace LORLARIA.PiNuxeoAgent
                 var saveEmailReqJson = saveEmailParams.ToJSON();
                 _Log.DebugFormat(@"Sending SaveEmailRequest: {0}", saveEmailReqJson);
 
-                byte[] data = Encoding.UTF8.GetBytes(saveEmailReqJson.ToString());
+                byte[] data = Encoding.UTF8.GetBytes(saveEmailReqJson);
                 // Set from the UTF-8 byte count, not the string length, so multibyte characters
                 // are counted right.
                 req.ContentLength = data.Length;
@@ -215,17 +215,14 @@ namespace LORLARIA.PiNuxeoAgent
                     _Log.DebugFormat("PostData(): Getting response");
                     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(SaveEmailResponse));
                     // First parse takes the outer object with its "value" string.
-                    object ojResult = serializer.ReadObject(resp.GetResponseStream());
-                    SaveEmailResponse emailResponse = ojResult as SaveEmailResponse;
+                    SaveEmailResponse emailResponse = serializer.ReadObject(resp.GetResponseStream()) as SaveEmailResponse;
 
                     _Log.DebugFormat(@"Got result JSON: {0}", emailResponse.ResultJson);
 
                     serializer = new DataContractJsonSerializer(typeof(SaveEmailResult));
                     // Second parse reads the inner result from that string as UTF-8.
                     MemoryStream inputSm = new MemoryStream( Encoding.UTF8.GetBytes( emailResponse.ResultJson));
-                    object o = serializer.ReadObject(inputSm);
-                    var result = o as SaveEmailResult;
-                    return result;
+                    return serializer.ReadObject(inputSm) as SaveEmailResult;
                 }
             }
             catch (Exception ex)

@@ -10,9 +10,7 @@ namespace LORLARIA.PiNuxeoAgent
     {
         public override RoutingAgent CreateAgent(SmtpServer server)
         {
-            RoutingAgent agent = new MailAgent();
-
-            return agent;
+            return new MailAgent();
         }
     }
 }
