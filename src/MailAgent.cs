@@ -188,7 +188,6 @@ namespace LORLARIA.PiNuxeoAgent
                     // The copy left the stream at its end; it must be rewound before writing the
                     // .eml file.
                     sm.Seek(0, SeekOrigin.Begin);
-                    sm.Position = 0;
                     if( ConfigurationManager.CreateEML) {
                         _Log.DebugFormat( @"Writing to file.");
                         string stFullPath = System.IO.Path.Combine( Helper.GetLibraryFolder(), Guid.NewGuid().ToString() + ".eml");
